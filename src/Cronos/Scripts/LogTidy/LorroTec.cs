@@ -62,6 +62,7 @@ namespace Cronos.Scripts.LogTidy
 
 		static void Main(string[] Args)
 		{
+			Costura.AssemblyLoader.Attach();
 			try
 			{
 				ValidateArgs(Args);
