@@ -14,6 +14,7 @@ namespace Cronos.Scripts.LogTidy.Tests
 	{
 		private string Root { get; } = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
 		private string Logs => Path.Combine(Root, "logs");
+		private string Locale { get; set; } = "C";
 
 		public LorroTecTests() { Directory.CreateDirectory(Logs); }
 
@@ -30,6 +31,7 @@ namespace Cronos.Scripts.LogTidy.Tests
 				WorkingDirectory = Root,
 			};
 			Info.EnvironmentVariables["MONO_IOMAP"] = "all";
+			Info.EnvironmentVariables["LC_ALL"] = Locale;
 			using (Process Tool = Process.Start(Info))
 			{
 				string Output = Tool.StandardOutput.ReadToEnd();
@@ -46,9 +48,12 @@ namespace Cronos.Scripts.LogTidy.Tests
 			return FullName;
 		}
 
-		[Fact]
-		public void ArchivesOldLogsIntoMonthlyZipsBesideThem()
+		[Theory]
+		[InlineData("C")]
+		[InlineData("th_TH.UTF-8")] // Thai Buddhist calendar; log names still use Gregorian dates
+		public void ArchivesOldLogsIntoMonthlyZipsBesideThem(string Locale)
 		{
+			this.Locale = Locale;
 			DateTime Now = DateTime.Now;
 			string[][] Archived = {
 				new[] { "a", $"ex{Now.AddDays(-3):yyMMdd}.log", $"{Now.AddDays(-3):yyyy-MM}.zip" },
@@ -78,9 +83,12 @@ namespace Cronos.Scripts.LogTidy.Tests
 			Assert.All(Kept, e => Assert.True(File.Exists(e), e));
 		}
 
-		[Fact]
-		public void DeletesArchivesOlderThanMonthsToKeepInEverySubfolder()
+		[Theory]
+		[InlineData("C")]
+		[InlineData("th_TH.UTF-8")]
+		public void DeletesArchivesOlderThanMonthsToKeepInEverySubfolder(string Locale)
 		{
+			this.Locale = Locale;
 			DateTime Now = DateTime.Now;
 			string[] Kept = {
 				MakeFile("a", $"{Now:yyyy-MM}.zip"),

@@ -33,14 +33,14 @@ namespace Cronos.Scripts.LogTidy
 		{
 			// Ignore these files
 			List<string> ExcludedFiles = new List<string>{
-				$"u_ex{DateTime.Now.ToString("yyMMdd")}.log",
-				$"ex{DateTime.Now.ToString("yyMMdd")}.log",
-				$"u_ex{DateTime.Now.AddDays(-1).ToString("yyMMdd")}.log",
-				$"ex{DateTime.Now.AddDays(-1).ToString("yyMMdd")}.log",
-				$"u_ex{DateTime.Now.ToString("yyMMddHH")}.log",
-				$"ex{DateTime.Now.ToString("yyMMddHH")}.log",
-				$"u_ex{DateTime.Now.AddHours(-1).ToString("yyMMddHH")}.log",
-				$"ex{DateTime.Now.AddHours(-1).ToString("yyMMddHH")}.log",
+				$"u_ex{DateTime.Now.ToString("yyMMdd", CultureInfo.InvariantCulture)}.log",
+				$"ex{DateTime.Now.ToString("yyMMdd", CultureInfo.InvariantCulture)}.log",
+				$"u_ex{DateTime.Now.AddDays(-1).ToString("yyMMdd", CultureInfo.InvariantCulture)}.log",
+				$"ex{DateTime.Now.AddDays(-1).ToString("yyMMdd", CultureInfo.InvariantCulture)}.log",
+				$"u_ex{DateTime.Now.ToString("yyMMddHH", CultureInfo.InvariantCulture)}.log",
+				$"ex{DateTime.Now.ToString("yyMMddHH", CultureInfo.InvariantCulture)}.log",
+				$"u_ex{DateTime.Now.AddHours(-1).ToString("yyMMddHH", CultureInfo.InvariantCulture)}.log",
+				$"ex{DateTime.Now.AddHours(-1).ToString("yyMMddHH", CultureInfo.InvariantCulture)}.log",
 			};
 			ExcludedFiles.ForEach(e => Log($"Ignoring all files named {e}"));
 
@@ -109,7 +109,7 @@ namespace Cronos.Scripts.LogTidy
 				// Keeps KeepMonths + 1 names, counting the current month, so KeepMonths 2 in May
 				// 2024 keeps 2024-05, 2024-04 and 2024-03.
 				for (int i = 0; i <= KeepMonths; i++)
-				{ ArchivesToKeep.Add($"{DateTime.Now.AddMonths(-i).ToString("yyyy-MM", CultureInfo.CurrentCulture)}.zip"); }
+				{ ArchivesToKeep.Add($"{DateTime.Now.AddMonths(-i).ToString("yyyy-MM", CultureInfo.InvariantCulture)}.zip"); }
 				// Archives are judged by their name alone, in every subfolder.
 				GetArchives().ForEach(e =>
 				{
